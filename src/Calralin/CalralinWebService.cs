@@ -348,6 +348,7 @@ namespace Calralin
 				MailAddress toAddress = new MailAddress(strTo); 
 				MailMessage message = new MailMessage(fromAddress, toAddress); 
 				message.Subject = strSubject; 
+				message.Body = ""; // Mono's SmtpClient sends no attachment with a null Body
 	 
 				if (strBCC != "") {
 					MailAddress bccAddress = new MailAddress(strBCC);
