@@ -161,6 +161,7 @@ namespace SqlServer
                 while (pos < message.Length)
                 {
                     string name = Encoding.Unicode.GetString(message, pos + 1, message[pos] * 2);
+                    // name, status byte, NVARCHAR type info (0xE7, max length, collation), then the value
                     pos += 1 + message[pos] * 2 + 1 + 8;
                     int size = BitConverter.ToUInt16(message, pos);
                     pos += 2;
@@ -176,6 +177,7 @@ namespace SqlServer
                         writer.Write((ushort)reader.FieldCount);
                         for (int i = 0; i < reader.FieldCount; i++)
                         {
+                            // user type, flags (nullable), NVARCHAR(4000) with the collation, then the name
                             writer.Write(new byte[] { 0, 0, 0, 0, 0x01, 0x00, 0xE7, 0x40, 0x1F });
                             writer.Write(Collation);
                             writer.Write((byte)reader.GetName(i).Length);
