@@ -30,7 +30,7 @@ public class MailAttachment {
     
     public Attachment File {
         get {
-            return new Attachment(Data, Filename, MediaType);                   
+            return new Attachment(new MemoryStream(stream.ToArray()), Filename, MediaType);                   
         }
     }
     
@@ -41,7 +41,7 @@ public class MailAttachment {
     }
     
     public MailAttachment(string data, string filename) {
-        stream = new MemoryStream(Encoding.ASCII.GetBytes(data));
+        stream = new MemoryStream(Encoding.UTF8.GetBytes(data));
         this.filename = filename;
         mediaType = "text/html";
     }

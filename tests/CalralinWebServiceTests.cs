@@ -1,9 +1,11 @@
 using System;
 using System.Configuration;
 using System.Data;
+using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Xml;
 using Calralin;
 using Xunit;
@@ -82,6 +84,17 @@ public class CalralinWebServiceTests
     }
 
     [Fact]
+    public void VDO3SyncDataAccessSPCF_returns_a_reader_that_reads_the_rows()
+    {
+        MethodInfo method = typeof(CalralinWebService).GetMethod("VDO3SyncDataAccessSPCF", BindingFlags.NonPublic | BindingFlags.Instance);
+        using (SqlDataReader reader = (SqlDataReader)method.Invoke(service, new object[] { "Calralin_Digicard_Full", new[,] { { "@ClientID", "1" } }, "" }))
+        {
+            Assert.True(reader.Read());
+            Assert.Equal("1001", reader["CardNumber"]);
+        }
+    }
+
+    [Fact]
     public void Verification_Request_verifies_only_a_stored_persons_exact_data()
     {
         string verified = service.Verification_Request(username, password, "Ana", "Pérez", "F", "Calle 1", "1000", "1980-01-02", "20111222");
@@ -106,7 +119,7 @@ public class CalralinWebServiceTests
     public void MailAttachment_is_octet_stream_from_bytes_and_html_from_a_string()
     {
         var cases = new[] { Tuple.Create(new MailAttachment(new byte[] { 1, 2, 3 }, "a.bin"), "application/octet-stream", new byte[] { 1, 2, 3 }),
-                            Tuple.Create(new MailAttachment("<p>hi</p>", "b.html"), "text/html", new byte[] { 60, 112, 62, 104, 105, 60, 47, 112, 62 }) };
+                            Tuple.Create(new MailAttachment("<p>hí</p>", "b.html"), "text/html", new byte[] { 60, 112, 62, 104, 195, 173, 60, 47, 112, 62 }) };
         foreach (var c in cases)
         {
             System.Net.Mail.Attachment file = c.Item1.File;

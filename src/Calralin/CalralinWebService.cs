@@ -21,6 +21,7 @@ namespace Calralin
        public static decimal CostoEnvio_Moneda_Destino = 0;
        public static int operador = 0;
        public static int pedido = 0;
+       [ThreadStatic]
        public static string pub = "";
        public static int Quantity = 0;
        public static int Id_Onix_Gen = 0 ;
@@ -50,10 +51,15 @@ namespace Calralin
        public static string Moneda_Venta = "";
        public static decimal CambioProduccion_USD = 0;
        public static decimal CambioCanal_USD = 0;
+       [ThreadStatic]
        public static bool ValidData = false;
+       [ThreadStatic]
        public static string CountryCanal = "";
+       [ThreadStatic]
        public static int OutletId = 0;
+       [ThreadStatic]
        public static int UserID = 0;
+       [ThreadStatic]
        public static string SoportePub = "";
        public static bool ValidPub = false;
        public static decimal AdicionalFlete = 0;
@@ -338,7 +344,7 @@ namespace Calralin
 			datetime = datetime.Replace(":", "");
 			datetime = datetime.Replace(" ", "");
 			
-			strPath = strPath + "\\" + datetime + ".xml";
+			strPath = strPath + "\\" + datetime + "_" + Guid.NewGuid().ToString("N") + ".xml";
 			
 			try {
 			    //Crea el archivo en disco local
@@ -354,7 +360,7 @@ namespace Calralin
 					MailAddress bccAddress = new MailAddress(strBCC);
 					message.Bcc.Add(bccAddress);
 				}
-				Attachment att = new Attachment(strPath);
+				using (Attachment att = new Attachment(strPath)) {
 				message.Attachments.Add(att);
 	 
 				SmtpClient smtp=new SmtpClient(); 
@@ -363,9 +369,10 @@ namespace Calralin
 				smtp.Dispose();
 				message.Dispose();
 				att.Dispose();
+				}
 
 			} catch (Exception ex) {
-				Console.WriteLine(ex.InnerException.ToString());
+				Console.WriteLine(ex.ToString());
 			}
         }
 
@@ -458,8 +465,14 @@ namespace Calralin
             cmdCommand.CommandText = strSQL;
 
             int returnValue = 0;
-            returnValue = Convert.ToInt32(cmdCommand.ExecuteScalar());
-            ImpConn.Close();
+            try
+            {
+                returnValue = Convert.ToInt32(cmdCommand.ExecuteScalar());
+            }
+            finally
+            {
+                ImpConn.Close();
+            }
 
             return returnValue;
         }
@@ -495,8 +508,14 @@ namespace Calralin
 
             SqlDataAdapter adapter = new SqlDataAdapter(cmdCommand);
             DataSet ds = new DataSet("CalralinWS");
-            adapter.Fill(ds, daTableName);
-            ImpConn.Close();
+            try
+            {
+                adapter.Fill(ds, daTableName);
+            }
+            finally
+            {
+                ImpConn.Close();
+            }
 
             return ds;
 
@@ -531,8 +550,15 @@ namespace Calralin
             }
             
             SqlDataReader LectorSP = null;
-            LectorSP = cmdCommand.ExecuteReader();
-            ImpConn.Close();
+            try
+            {
+                LectorSP = cmdCommand.ExecuteReader(CommandBehavior.CloseConnection);
+            }
+            catch
+            {
+                ImpConn.Close();
+                throw;
+            }
 
             return LectorSP;
         }
@@ -583,8 +609,14 @@ namespace Calralin
             }
 
             SqlDataAdapter adapter = new SqlDataAdapter(cmdCommand);
-            adapter.Fill(theDataset, daTableName);
-            ImpConn.Close();
+            try
+            {
+                adapter.Fill(theDataset, daTableName);
+            }
+            finally
+            {
+                ImpConn.Close();
+            }
             return theDataset;
         }
 
