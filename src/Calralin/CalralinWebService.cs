@@ -379,13 +379,8 @@ namespace Calralin
         [WebMethod]
         public XmlDocument DigicardXMLDiferencial(string username, string password, int ClientID)
         {
-            DataSet ds = new DataSet("CalralinWS");
-            string strIMPXML = null;
-            XmlDocument theXML = null;
-               
-            ds = this.CalralinDigicardDB(username, password, ClientID, false);
-            strIMPXML = ds.GetXml();
-            theXML = new XmlDocument();
+            DataSet ds = this.CalralinDigicardDB(username, password, ClientID, false);
+            XmlDocument theXML = new XmlDocument();
             theXML.LoadXml(ds.GetXml());
             try
             {
@@ -400,13 +395,8 @@ namespace Calralin
         [WebMethod]
         public XmlDocument DigicardXML(string username, string password, int ClientID)
         {
-            DataSet ds = new DataSet("CalralinWS");
-            string strIMPXML = null;
-            XmlDocument theXML = null;
-                 
-            ds = this.CalralinDigicardDB(username, password, ClientID, true);
-            strIMPXML = ds.GetXml();
-            theXML = new XmlDocument();
+            DataSet ds = this.CalralinDigicardDB(username, password, ClientID, true);
+            XmlDocument theXML = new XmlDocument();
             theXML.LoadXml(ds.GetXml());
             try
             {
@@ -420,18 +410,14 @@ namespace Calralin
 
         public DataSet DigicardDSFull(string username, string password, int ClientID)
         {
-            DataSet ds = new DataSet("CalralinWS");      
-            ds = this.CalralinDigicardDB(username, password, ClientID, true);
+            DataSet ds = this.CalralinDigicardDB(username, password, ClientID, true);
             return ds;
         }
 
         public string Verification_Request(string username, string password, string FirstName, string SurName, string Gender, string StreetAddress, string ZipCode, string DateOfBirth, string IDNumber)
         {
-            DataSet ds = null;
-            string strTransact = null;
-
-            ds = this.CalralinDB(FirstName, SurName, Gender, StreetAddress, ZipCode, DateOfBirth, IDNumber);
-            strTransact = ds.GetXml();
+            DataSet ds = this.CalralinDB(FirstName, SurName, Gender, StreetAddress, ZipCode, DateOfBirth, IDNumber);
+            string strTransact = ds.GetXml();
 
             strTransact = "<?xml version='1.0' encoding='ISO-8859-1'?>" + strTransact;
             return strTransact;
