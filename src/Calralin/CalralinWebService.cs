@@ -361,14 +361,13 @@ namespace Calralin
 					message.Bcc.Add(bccAddress);
 				}
 				using (Attachment att = new Attachment(strPath)) {
-				message.Attachments.Add(att);
+					message.Attachments.Add(att);
 	 
-				SmtpClient smtp=new SmtpClient(); 
-				smtp.Host=strHost; 
-				smtp.Send(message);
-				smtp.Dispose();
-				message.Dispose();
-				att.Dispose();
+					SmtpClient smtp=new SmtpClient(); 
+					smtp.Host=strHost; 
+					smtp.Send(message);
+					smtp.Dispose();
+					message.Dispose();
 				}
 
 			} catch (Exception ex) {
